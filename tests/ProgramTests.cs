@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json;
 using Xunit;
 
@@ -53,5 +54,59 @@ public class ProgramTests {
         using Helper h = new Helper();
         JsonElement e = h.Ask("{\"id\":4,\"cmd\":\"trim\",\"args\":{\"pids\":[" + Environment.ProcessId + "," + int.MaxValue + "]}}");
         Assert.Equal(1, e.GetProperty("data").GetInt32());
+    }
+}
+
+// These need the X server that DISPLAY names (the README's test command starts Xvfb).
+public class ScreenTests {
+    static JsonElement[] Windows(Helper h, string skip) {
+        return h.Ask("{\"id\":5,\"cmd\":\"windows\",\"args\":{\"skip\":[" + skip + "]}}").GetProperty("data")
+            .EnumerateArray().Where(w => w.GetProperty("t").GetString()!.StartsWith("test-")).ToArray();
+    }
+
+    // The test's windows, once n of them are mapped.
+    static JsonElement[] Mapped(Helper h, int n) {
+        for (int i = 0; i < 100; i++, Thread.Sleep(100)) {
+            JsonElement[] all = Windows(h, "");
+            if (all.Length >= n) return all;
+        }
+        throw new TimeoutException("the xterms did not show");
+    }
+
+    [Fact]
+    public void WindowsListsTopmostFirstAndSkipsPids() {
+        using Helper h = new Helper();
+        using Process first = Process.Start("xterm", "-T test-first -geometry 30x8+100+120");
+        // Each window has to be mapped before the next, so that the stacking order is known.
+        Mapped(h, 1);
+        using Process second = Process.Start("xterm", "-T test-second -geometry 30x8+400+300");
+        try {
+            JsonElement[] all = Mapped(h, 2);
+            Assert.Equal(new[] { "test-second", "test-first" }, all.Select(w => w.GetProperty("t").GetString()));
+            Assert.Equal((400, 300), (all[0].GetProperty("x").GetInt32(), all[0].GetProperty("y").GetInt32()));
+            Assert.Equal((100, 120), (all[1].GetProperty("x").GetInt32(), all[1].GetProperty("y").GetInt32()));
+
+            Assert.Equal(new[] { "test-second" }, Windows(h, first.Id.ToString()).Select(w => w.GetProperty("t").GetString()));
+        } finally {
+            first.Kill();
+            second.Kill();
+        }
+    }
+
+    [Fact]
+    public void GrabSendsFrameThenSize() {
+        using Helper h = new Helper();
+        // The program's own connection keeps the server from resetting the root once xsetroot exits.
+        Windows(h, "");
+        Process.Start("xsetroot", "-solid #204080").WaitForExit();
+        h.Send("{\"id\":24,\"cmd\":\"grab\",\"args\":{\"x\":1200,\"y\":700,\"w\":3,\"h\":2}}");
+        Assert.Equal("#BIN 24 24", h.Line());
+        byte[] px = h.Bytes(24);
+        for (int i = 0; i < 24; i += 4) Assert.Equal(new byte[] { 0x20, 0x40, 0x80, 0xff }, px[i..(i + 4)]);
+        JsonElement d = JsonDocument.Parse(h.Line()).RootElement.GetProperty("data");
+        Assert.Equal((3, 2), (d.GetProperty("w").GetInt32(), d.GetProperty("h").GetInt32()));
+
+        JsonElement e = h.Ask("{\"id\":25,\"cmd\":\"grab\",\"args\":{\"x\":0,\"y\":0,\"w\":3}}");
+        Assert.False(e.GetProperty("ok").GetBoolean());
     }
 }
