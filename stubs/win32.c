@@ -5,10 +5,15 @@
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
 #include <X11/Xutil.h>
+#include <X11/keysym.h>
+#include <poll.h>
+#include <pthread.h>
 #include <signal.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/syscall.h>
+#include <unistd.h>
 
 /* One connection a thread, opened when first needed. X errors are recorded, never fatal. */
 static __thread Display *dpy;
@@ -200,4 +205,131 @@ int BitBlt(void *d, int x, int y, int w, int h, void *s, int sx, int sy, unsigne
 		}
 	XDestroyImage(img);
 	return 1;
+}
+
+/* Message queues: a pipe for each thread that made one, found by the thread's id. */
+typedef struct { void *hwnd; unsigned message; intptr_t wParam, lParam; unsigned time; int x, y; } MSG;
+static struct { unsigned tid; int fd[2]; } queues[16];
+static int nqueues;
+static pthread_mutex_t queues_lock = PTHREAD_MUTEX_INITIALIZER;
+static __thread int queue = -1;
+
+unsigned GetCurrentThreadId(void) { return syscall(SYS_gettid); }
+
+/* Only makes the calling thread's queue. */
+int PeekMessage(MSG *m, void *h, unsigned min, unsigned max, unsigned remove) {
+	pthread_mutex_lock(&queues_lock);
+	if (queue < 0 && nqueues < 16 && pipe(queues[nqueues].fd) == 0) {
+		queues[nqueues].tid = GetCurrentThreadId();
+		queue = queues[nqueues++].fd[0];
+	}
+	pthread_mutex_unlock(&queues_lock);
+	return 0;
+}
+
+int PostThreadMessage(unsigned tid, unsigned msg, intptr_t w, intptr_t l) {
+	MSG m = { 0, msg, w, l, 0, 0, 0 };
+	int ok = 0;
+	pthread_mutex_lock(&queues_lock);
+	for (int i = 0; i < nqueues; i++)
+		if (queues[i].tid == tid) ok = write(queues[i].fd[1], &m, sizeof m) == sizeof m;
+	pthread_mutex_unlock(&queues_lock);
+	return ok;
+}
+
+/* Hotkeys: key grabs on the root window through the registering thread's connection. */
+#define MODS (ShiftMask | ControlMask | Mod1Mask | Mod4Mask)
+static __thread struct { int id, keycode; unsigned mods; } keys[256];
+static __thread int nkeys;
+
+/* Blocks until a posted message or a press of a registered hotkey (WM_HOTKEY, wParam its id). */
+int GetMessage(MSG *m, void *h, unsigned min, unsigned max) {
+	display();
+	for (;;) {
+		while (dpy && XPending(dpy)) {
+			XEvent e;
+			XNextEvent(dpy, &e);
+			if (e.type != KeyPress) continue;
+			for (int i = 0; i < nkeys; i++)
+				if (keys[i].keycode == (int)e.xkey.keycode && keys[i].mods == (e.xkey.state & MODS)) {
+					MSG hot = { 0, 0x0312, keys[i].id, 0, 0, 0, 0 };
+					*m = hot;
+					return 1;
+				}
+		}
+		struct pollfd p[2] = { { queue, POLLIN, 0 }, { dpy ? ConnectionNumber(dpy) : -1, POLLIN, 0 } };
+		poll(p, 2, -1);
+		if (p[0].revents & POLLIN && read(queue, m, sizeof *m) == sizeof *m) return 1;
+	}
+}
+
+/* Virtual-key codes, from the keysym on a key's first level: letters as their upper case, the
+ * key that gives "<" as VK_OEM_102, other Latin-1 keysyms as themselves; 0 for the rest. */
+static unsigned vk_of(KeySym ks) {
+	if (ks >= XK_a && ks <= XK_z) return ks - XK_a + 'A';
+	if (ks == XK_less) return 0xE2;
+	return ks < 0x100 ? ks : 0;
+}
+
+static KeySym *keymap(int *min, int *count, int *per) {
+	int max;
+	XDisplayKeycodes(dpy, min, &max);
+	*count = max - *min + 1;
+	return XGetKeyboardMapping(dpy, *min, *count, per);
+}
+
+/* The key that gives c, with 0x100 set where it needs Shift; -1 where no key gives it. */
+short VkKeyScanEx(char c, void *layout) {
+	int min, count, per;
+	short r = -1;
+	if (!display()) return -1;
+	KeySym *map = keymap(&min, &count, &per);
+	for (int level = 0; level < 2 && level < per && r == -1; level++)
+		for (int k = 0; k < count && r == -1; k++)
+			if (map[k * per + level] == (unsigned char)c && vk_of(map[k * per]))
+				r = vk_of(map[k * per]) | level << 8;
+	XFree(map);
+	return r;
+}
+
+void *GetKeyboardLayout(unsigned thread) { return 0; }
+
+void *GetForegroundWindow(void) {
+	Window w = 0; int revert;
+	if (display()) XGetInputFocus(dpy, &w, &revert);
+	return (void *)w;
+}
+
+int RegisterHotKey(void *h, int id, unsigned mods, unsigned vk) {
+	int min, count, per, keycode = 0;
+	if (!display() || nkeys == 256) return 0;
+	KeySym *map = keymap(&min, &count, &per);
+	for (int k = 0; k < count && !keycode; k++)
+		if (vk_of(map[k * per]) == vk) keycode = min + k;
+	XFree(map);
+	if (!keycode) return 0;
+	unsigned mask = (mods & 1 ? Mod1Mask : 0) | (mods & 2 ? ControlMask : 0) | (mods & 4 ? ShiftMask : 0) | (mods & 8 ? Mod4Mask : 0);
+	/* As on Windows, a combination is registered once: X lets a client grab it again. */
+	for (int i = 0; i < nkeys; i++)
+		if (keys[i].keycode == keycode && keys[i].mods == mask) return 0;
+	/* BadAccess: another client holds that combination. */
+	xerr = 0;
+	XGrabKey(dpy, keycode, mask, DefaultRootWindow(dpy), True, GrabModeAsync, GrabModeAsync);
+	XSync(dpy, False);
+	if (xerr) return 0;
+	keys[nkeys].id = id;
+	keys[nkeys].keycode = keycode;
+	keys[nkeys++].mods = mask;
+	return 1;
+}
+
+int UnregisterHotKey(void *h, int id) {
+	for (int i = 0; i < nkeys; i++)
+		if (keys[i].id == id) {
+			XUngrabKey(dpy, keys[i].keycode, keys[i].mods, DefaultRootWindow(dpy));
+			XFlush(dpy);
+			keys[i] = keys[--nkeys];
+			return 1;
+		}
+	return 0;
 }

@@ -110,3 +110,25 @@ public class ScreenTests {
         Assert.False(e.GetProperty("ok").GetBoolean());
     }
 }
+
+public class HotkeyTests {
+    const string List = "{\"id\":6,\"cmd\":\"hotkeys\",\"args\":{\"list\":[{\"id\":\"cap\",\"key\":\"k\",\"ctrl\":true,\"alt\":true},{\"id\":\"none\",\"key\":\"F13\"}]}}";
+
+    [Fact]
+    public void RegistersAndReportsPresses() {
+        using Helper h = new Helper();
+        JsonElement d = h.Ask(List).GetProperty("data");
+        Assert.Equal("{\"cap\":true,\"none\":false}", d.GetRawText());
+        Process.Start("xdotool", "key ctrl+alt+k").WaitForExit();
+        Assert.Equal("{\"event\":\"hotkey\",\"id\":\"cap\"}", h.Line());
+
+        // Another process cannot take a combination that this one holds.
+        using Helper other = new Helper();
+        Assert.False(other.Ask(List).GetProperty("data").GetProperty("cap").GetBoolean());
+
+        // A new list replaces the old one; "!" needs Shift, which the program adds to ctrl.
+        h.Ask("{\"id\":7,\"cmd\":\"hotkeys\",\"args\":{\"list\":[{\"id\":\"bang\",\"key\":\"!\",\"ctrl\":true}]}}");
+        Process.Start("xdotool", "key ctrl+alt+k ctrl+exclam").WaitForExit();
+        Assert.Equal("{\"event\":\"hotkey\",\"id\":\"bang\"}", h.Line());
+    }
+}
