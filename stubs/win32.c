@@ -258,7 +258,13 @@ int GetMessage(MSG *m, void *h, unsigned min, unsigned max) {
 				}
 		}
 		struct pollfd p[2] = { { queue, POLLIN, 0 }, { dpy ? ConnectionNumber(dpy) : -1, POLLIN, 0 } };
-		poll(p, 2, -1);
+		/* A signal (as when the runtime stops the thread at exit) ends the wait with WM_NULL, so
+		 * that the thread goes back to managed code. */
+		if (poll(p, 2, -1) < 0) {
+			MSG null = { 0 };
+			*m = null;
+			return 1;
+		}
 		if (p[0].revents & POLLIN && read(queue, m, sizeof *m) == sizeof *m) return 1;
 	}
 }
