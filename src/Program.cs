@@ -138,12 +138,15 @@ internal static class Program {
         // Header and pixels are written under the same lock as Write, so no hotkey event can land
         // between them.
         lock (outLock) {
-            if (buf.Length != n) buf = new byte[n];
-            Marshal.Copy(data, buf, 0, n);
-            Native.SelectObject(mem, old);
-            Native.DeleteObject(hbm);
-            Native.DeleteDC(mem);
-            Native.ReleaseDC(IntPtr.Zero, screen);
+            try {
+                if (buf.Length != n) buf = new byte[n];
+                Marshal.Copy(data, buf, 0, n);
+            } finally {
+                Native.SelectObject(mem, old);
+                Native.DeleteObject(hbm);
+                Native.DeleteDC(mem);
+                Native.ReleaseDC(IntPtr.Zero, screen);
+            }
 
             // GDI stores BGRA. Swapping bytes 0 and 2 gives RGBA, and alpha is forced to 255.
             for (int i = 0; i < n; i += 4) {
