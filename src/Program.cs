@@ -64,11 +64,7 @@ internal static class Program {
                     case "grab": data = Grab(id, Int(a, "x"), Int(a, "y"), Int(a, "w"), Int(a, "h")); break;
                     case "ocr": data = Ocr.Run((string)a["path"]); break;
                     case "info": data = Ocr.Info(); break;
-                    case "trim": {
-                        int n = Native.TrimProcesses(Pids(a));
-                        data = n.ToString();
-                        break;
-                    }
+                    case "trim": data = Native.TrimProcesses(Pids(a)).ToString(); break;
                     case "hotkeys": {
                         ArrayList list = a != null && a.ContainsKey("list") ? a["list"] as ArrayList : null;
                         data = Hotkeys.Set(list);
