@@ -93,8 +93,8 @@ internal static class Hotkeys {
         if (key.Length != 1) return 0;
 
         uint pid;
-        uint th = GetWindowThreadProcessId(GetForegroundWindow(), out pid);
-        short r = VkKeyScanEx(key[0], GetKeyboardLayout(th));
+        uint thread = GetWindowThreadProcessId(GetForegroundWindow(), out pid);
+        short r = VkKeyScanEx(key[0], GetKeyboardLayout(thread));
         // -1 means the layout has no key that produces this character.
         if (r == -1) return 0;
 
